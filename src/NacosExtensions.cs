@@ -16,6 +16,7 @@ namespace Sysato.Boot.ServiceDiscovery.Nacos
             var configuration = app.ApplicationServices.GetRequiredService<IConfiguration>();
 
             var serverOptions = ServerConfig.GetServer(configuration);
+            var nacosConfig = app.ApplicationServices.GetRequiredService<NacosConfig>();
             
             // The hook is registered only when a lifetime is passed in. With a null lifetime, no
             // deregistration is ever set up.
@@ -23,7 +24,7 @@ namespace Sysato.Boot.ServiceDiscovery.Nacos
             {
                 // This runs once when the host begins stopping, and it uses the local IP and
                 // configured port resolved at that moment.
-                namingService.DeregisterInstance(nacosOptions.Group,
+                namingService.DeregisterInstance(nacosConfig.Service, nacosConfig.Group,
                     NacosUtils.GetLocalIp(), serverOptions.Port);
             });
             return app;

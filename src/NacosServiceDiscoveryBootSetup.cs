@@ -62,6 +62,7 @@ namespace Sysato.Boot.ServiceDiscovery.Nacos
                 context.Log("启用 Nacos 服务发现");
                 context.AddBoot(new NacosServiceDiscoveryBoot());
                 context.Services.AddSingleton<IServiceResolver, ServiceResolver>();
+                context.Services.AddSingleton<NacosConfig>();
                 context.Services.AddHostedService<NacosHostedRetriveService>();
                 context.Services.AddHostedService<NacosHostedRegisterService>();
             }

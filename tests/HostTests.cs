@@ -111,7 +111,8 @@ namespace Sysato.Boot.ServiceDiscovery.Nacos.Tests
         [Fact]
         public async Task Refresh_FillsCacheOfEachFollowedService()
         {
-            await using var first = await StartHost(FreePort(), "refresh", "refresh", "nobody");
+            // "nobody" comes first, so each pass has refreshed it before "refresh".
+            await using var first = await StartHost(FreePort(), "refresh", "nobody", "refresh");
             await using var second = await StartHost(FreePort(), "refresh");
             var discovery = first.Services.GetRequiredService<IServiceDiscovery>();
 

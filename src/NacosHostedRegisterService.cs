@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Moonlit;
 using Moonlit.Boot;
 using Moonlit.ServiceDiscovery.Abstractions;
@@ -17,9 +18,12 @@ namespace Sysato.Boot.ServiceDiscovery.Nacos
         private readonly NacosConfig _nacosConfig;
         private readonly Server _server;
         private readonly IServiceDiscovery _serviceDiscovery;
+        private readonly ILogger _logger;
 
-        public NacosHostedRegisterService(INacosNamingService nacosNamingService, NacosConfig nacosConfig, Server server, IServiceDiscovery serviceDiscovery)
+        public NacosHostedRegisterService(INacosNamingService nacosNamingService, NacosConfig nacosConfig, Server server, IServiceDiscovery serviceDiscovery,
+            ILogger<NacosHostedRegisterService> logger)
         {
+            _logger = logger;
             _nacosNamingService = nacosNamingService;
             _nacosConfig = nacosConfig;
             _server = server;
@@ -52,7 +56,15 @@ namespace Sysato.Boot.ServiceDiscovery.Nacos
 
         private async Task RegisterService()
         {
-            await _nacosNamingService.RegisterInstance(_nacosConfig.Service, _nacosConfig.Group, NacosUtils.GetLocalIp(), _server.Port);
+            try
+            {
+                await _nacosNamingService.RegisterInstance(_nacosConfig.Service, _nacosConfig.Group, NacosUtils.GetLocalIp(), _server.Port);
+            }
+            catch (Exception e)
+            {
+                // A failed registration is retried on the next pass.
+                _logger.LogError(e, "注册Nacos服务失败");
+            }
         }
 
         public async Task StopAsync(CancellationToken cancellationToken)

@@ -17,9 +17,13 @@ namespace Sysato.Boot.ServiceDiscovery.Nacos.Tests
         private readonly Process _process;
         private readonly HttpClient _http = new();
 
-        public NamingServer()
+        public NamingServer() : this($"127.0.0.1:{HostTests.FreePort()}")
         {
-            Address = $"127.0.0.1:{HostTests.FreePort()}";
+        }
+
+        internal NamingServer(string address)
+        {
+            Address = address;
             _http.BaseAddress = new Uri("http://" + Address);
             _process = Process.Start("dotnet", new[]
             {
@@ -106,6 +110,23 @@ namespace Sysato.Boot.ServiceDiscovery.Nacos.Tests
             await Until(async () => (await _server.Listed("register")).Count > 0);
 
             Assert.Equal(new[] { $"{NacosUtils.GetLocalIp()}:{port}" }, await _server.Listed("register"));
+        }
+
+        [Fact]
+        public async Task Register_RetriesWhenNamingServerStartsLater()
+        {
+            var address = $"127.0.0.1:{FreePort()}";
+            await using var app = ExampleHost.Build(new[]
+            {
+                $"--server:port={FreePort()}", $"--sysato:cloud:nacos:server-addr={address}",
+                "--sysato:cloud:nacos:discovery:service=late"
+            });
+            await app.StartAsync();
+
+            // The first registration fails: nothing listens on the address yet.
+            using var server = new NamingServer(address);
+
+            await Until(async () => (await server.Listed("late")).Count > 0);
         }
 
         [Fact]

@@ -11,13 +11,9 @@ namespace Sysato.Boot.ServiceDiscovery.Nacos
         {
             var options = app.ApplicationServices.GetRequiredService<IOptionsMonitor<NacosOptions>>();
 
-            WebApplication webApplication = null;
             // Only a WebApplication exposes a Lifetime. For other builders, null is passed, so no
             // stop-time deregistration is registered.
-            if (app is WebApplication)
-            {
-                webApplication= (WebApplication)app;
-            }
+            var webApplication = app as WebApplication;
             app.RegisterNacos(webApplication?.Lifetime, options.CurrentValue);
 
         }
